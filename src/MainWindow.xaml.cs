@@ -59,6 +59,7 @@ namespace Norbedex.Game.Launcher
             InitializeComponent();
             Loaded += MainWindow_Loaded;
             GetCurrentGameVersion();
+            GetCurrentLauncherVersion();
             LoadNews();
             _newsTimer.Tick += (_, _) => ShowNextNews();
         }
