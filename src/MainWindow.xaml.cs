@@ -76,8 +76,15 @@ namespace Norbedex.Game.Launcher
             switch (gameState)
             {
                 case GameState.Ready:
-                    LaunchGame();
-                    this.Close();
+                    try
+                    {
+                        LaunchGame();
+                        this.Close();
+                    }
+                    catch (System.ComponentModel.Win32Exception ex)
+                    {
+                        MessageBox.Show(ex.Message, "Launch failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                     break;
 
                 case GameState.NeedUpdate:
@@ -167,13 +174,6 @@ namespace Norbedex.Game.Launcher
                     }
                 }
 
-                using var responseVersionGame = await http.GetAsync($"{downloadUrl}{downloadGameVersionPath}", HttpCompletionOption.ResponseHeadersRead);
-                responseVersionGame.EnsureSuccessStatusCode();
-                // Ouvrir le stream HTTP
-                using var inputVersionStream = await responseVersionGame.Content.ReadAsStreamAsync();
-                using var outputVersionStream = File.Create(Path.Combine(GetOutputGamePath(), "Version.txt"));
-                await inputVersionStream.CopyToAsync(outputVersionStream);
-
                 // Fichier temporaire du game
                 using var zipFile = ZipFile.OpenRead(destinationPath);
 
@@ -216,6 +216,13 @@ namespace Norbedex.Game.Launcher
 
                 File.Delete(destinationPath);
 
+                using var responseVersionGame = await http.GetAsync($"{downloadUrl}{downloadGameVersionPath}", HttpCompletionOption.ResponseHeadersRead);
+                responseVersionGame.EnsureSuccessStatusCode();
+                // Ouvrir le stream HTTP
+                using var inputVersionStream = await responseVersionGame.Content.ReadAsStreamAsync();
+                using var outputVersionStream = File.Create(Path.Combine(GetOutputGamePath(), "Version.txt"));
+                await inputVersionStream.CopyToAsync(outputVersionStream);
+
                 DownloadProgressBar.Value = 100;
                 DownloadProgressLabel.Content = "Download Progress: 100%";
 
@@ -230,6 +237,10 @@ namespace Norbedex.Game.Launcher
                 DownloadProgressLabel.Content = ex.Message;
             }
             catch (IOException ex)
+            {
+                DownloadProgressLabel.Content = ex.Message;
+            }
+            catch (InvalidDataException ex)
             {
                 DownloadProgressLabel.Content = ex.Message;
             }
