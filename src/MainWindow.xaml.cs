@@ -178,7 +178,7 @@ namespace Norbedex.Game.Launcher
                 using var zipFile = ZipFile.OpenRead(destinationPath);
 
                 // On garde la racine du ZIP comme racine du projet
-                var totalEntries = zipFile.Entries.Where(e => !string.IsNullOrEmpty(e.Name)).Sum(e => e.Length);
+                var totalEntryBytes = zipFile.Entries.Where(e => !string.IsNullOrEmpty(e.Name)).Sum(e => e.Length);
                 long extractedBytes = 0;
 
                 foreach (var entry in zipFile.Entries)
@@ -189,20 +189,20 @@ namespace Norbedex.Game.Launcher
                     var parts = entry.FullName.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
                     var relativePath = string.Join(Path.DirectorySeparatorChar, parts);
                     var outputRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(this.GetOutputGamePath()));
-                    var destinationPathRelative = Path.GetFullPath(Path.Combine(outputRoot, relativePath));
-                    if (!destinationPathRelative.StartsWith(outputRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    var entryDestinationPath = Path.GetFullPath(Path.Combine(outputRoot, relativePath));
+                    if (!entryDestinationPath.StartsWith(outputRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     {
                         throw new IOException($"Invalid archive entry: {entry.FullName}");
                     }
 
-                    Directory.CreateDirectory(Path.GetDirectoryName(destinationPathRelative));
+                    Directory.CreateDirectory(Path.GetDirectoryName(entryDestinationPath));
                     // Extraction non bloquante pour l'UI
-                    await Task.Run(() => entry.ExtractToFile(destinationPathRelative, overwrite: true));
+                    await Task.Run(() => entry.ExtractToFile(entryDestinationPath, overwrite: true));
 
                     extractedBytes += entry.Length;
-                    if (totalEntries > 0)
+                    if (totalEntryBytes > 0)
                     {
-                        var extractProgress = 85 + (double)extractedBytes / totalEntries * 15;
+                        var extractProgress = 85 + (double)extractedBytes / totalEntryBytes * 15;
                         DownloadProgressBar.Value = extractProgress;
                         DownloadProgressLabel.Content = $"Download Progress: {extractProgress:F0}%";
                     }
