@@ -123,7 +123,7 @@ namespace Norbedex.Game.Launcher
         {
             // Download progress bar
             DownloadProgressBar.Value = 0;
-            DownloadProgressLabel.Content = $"Download Progress: 0%";
+            DownloadProgressLabel.Content = "Download Progress: 0%";
             SetGameState(isUpdate ? GameState.Updating : GameState.Installing);
 
             // Create game dir
@@ -209,7 +209,7 @@ namespace Norbedex.Game.Launcher
                     else
                     {
                         DownloadProgressBar.Value = 100;
-                        DownloadProgressLabel.Content = $"Download Progress: {100:F0}%";
+                        DownloadProgressLabel.Content = "Download Progress: 100%";
                     }
                 }
                 zipFile.Dispose();
@@ -373,7 +373,7 @@ namespace Norbedex.Game.Launcher
             {
                 LauncherVersionLabel.Content = $"Launcher : {File.ReadAllText(Path.Combine(GetOutputLauncherPath(), "Version.txt"))}";
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 LauncherVersionLabel.Content = "Launcher : ?.?.?";
             }
@@ -415,7 +415,7 @@ namespace Norbedex.Game.Launcher
                     NewsImage.Source = null;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 NewsImage.Source = null;
             }
@@ -454,8 +454,7 @@ namespace Norbedex.Game.Launcher
         {
             if (_latestNews.Count == 0) return;
             _currentNewsIndex = index % _latestNews.Count;
-            var src = _newsImages.ElementAtOrDefault(_currentNewsIndex);
-            NewsImage.Source = src;
+            NewsImage.Source = _newsImages.ElementAtOrDefault(_currentNewsIndex);
         }
 
         private void ShowNextNews()
@@ -467,8 +466,7 @@ namespace Norbedex.Game.Launcher
         private void ShowPrevNews()
         {
             if (_latestNews.Count == 0) return;
-            int idx = (_currentNewsIndex - 1 + _latestNews.Count) % _latestNews.Count;
-            DisplayNews(idx);
+            DisplayNews((_currentNewsIndex - 1 + _latestNews.Count) % _latestNews.Count);
         }
 
         private void NewsImage_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
